@@ -75,7 +75,8 @@ namespace PreAgentUpgradeChecker
         {
             // Create an IPC server channel.
             IpcServerChannel serverChannel = new IpcServerChannel("EvteTo-DSN64Accessor");
-            ChannelServices.RegisterChannel(serverChannel, true);
+            // Mono's IPC channel (Unix sockets) can't be secured: ensureSecurity only where it can.
+            ChannelServices.RegisterChannel(serverChannel, Type.GetType("Mono.Runtime") == null);
 
             // Register the service that was defined above.
             // The object will be instantiated when the first incoming message arrives.
