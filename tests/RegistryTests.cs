@@ -19,7 +19,7 @@ namespace DSN64Accessor.Tests
 
         public RegistryTests()
         {
-            Directory.CreateDirectory(Server.RegistryPath);
+            Directory.CreateDirectory(Server.RegistryPath); // also points this process at it
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
         }
 
