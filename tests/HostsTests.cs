@@ -13,11 +13,15 @@ namespace DSN64Accessor.Tests
     {
         const string Caller = "DSN=(64-bit) vcdsn;UID=vcuser;PWD=vcpass";
 
-        public HostsTests()
+        static HostsTests()
         {
             string ini = Path.Combine(Path.GetTempPath(), "dsn64-tests-odbc.ini");
             File.WriteAllText(ini, "[vcdsn]\nDriver=PostgreSQL Unicode\nServername=127.0.0.1\nPort=5432\nDatabase=vcdb\n");
             Environment.SetEnvironmentVariable("ODBCINI", ini);
+        }
+
+        public HostsTests()
+        {
             Sql("DROP TABLE IF EXISTS VPX_HOST, VPX_ENTITY; DROP SCHEMA IF EXISTS vpxold CASCADE");
         }
 

@@ -40,8 +40,11 @@ namespace DSN64Accessor.Tests
                 while ((c = process.StandardOutput.Read()) >= 0)
                     lock (output) output.Append((char)c);
             }) { IsBackground = true }.Start();
-            if (waitRunning)
-                Assert.True(WaitFor("Server Running..."), Output);
+            if (waitRunning && !WaitFor("Server Running..."))
+            {
+                Dispose(); // no using disposes a server whose constructor throws
+                Assert.Fail(Output);
+            }
         }
 
         public DSN64RM Proxy
