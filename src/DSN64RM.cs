@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Security.Principal;
 
 
 namespace PreAgentUpgradeChecker
@@ -73,8 +74,11 @@ namespace PreAgentUpgradeChecker
 
         public static void StartServer()
         {
-            // Create an IPC server channel.
-            IpcServerChannel serverChannel = new IpcServerChannel("EvteTo-DSN64Accessor");
+            // Create an IPC server channel that only the user who started the server may call.
+            Hashtable properties = new Hashtable();
+            properties["portName"] = "EvteTo-DSN64Accessor";
+            properties["authorizedGroup"] = WindowsIdentity.GetCurrent().Name;
+            IpcServerChannel serverChannel = new IpcServerChannel(properties, null);
             // Mono's IPC channel (Unix sockets) can't be secured: ensureSecurity only where it can.
             ChannelServices.RegisterChannel(serverChannel, Type.GetType("Mono.Runtime") == null);
 

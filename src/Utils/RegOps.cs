@@ -45,6 +45,7 @@ namespace PreAgentUpgradeChecker.Utils
             {
                 reg = hKey.OpenSubKey(subKey);
                 keyValueData = reg.GetValue(keyValueName, nullValue);
+                reg.Close();
                 if (!keyValueData.GetHashCode().Equals(nullValue.GetHashCode()))
                 {
                     bStatus = true;
@@ -68,7 +69,7 @@ namespace PreAgentUpgradeChecker.Utils
                                                 ref ICollection<KeyValuePair<Object, Object>> kvpCollection)
         {
             bool bStatus = false;
-            RegistryKey reg;
+            RegistryKey reg = null;
             Object[] objKeyName = new Object[5];
             Exception ex = new ExecutionEngineException();
             kvpCollection = new List<KeyValuePair<Object, Object>>();
@@ -80,7 +81,6 @@ namespace PreAgentUpgradeChecker.Utils
                 foreach (object p in objKeyName)
                     kvpCollection.Add(new KeyValuePair<Object, Object>(p, reg.GetValue(p.ToString())));
                 bStatus = true;
-                reg.Close();
 
             }
             catch (Exception e)
@@ -89,6 +89,7 @@ namespace PreAgentUpgradeChecker.Utils
             }
             finally
             {
+                if (reg != null) reg.Close();
                 hKey.Close();
             }
 
