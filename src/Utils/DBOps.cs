@@ -60,7 +60,7 @@ namespace PreAgentUpgradeChecker.Utils
         public static bool QueryVCSupportedODBCDsn(ref ArrayList vcSupportedDsnList)
         {
             Console.WriteLine("Calling GetRawDSN");
-            bool bTtatus = false;
+            bool bStatus = false;
             Object[] keyName = null;
             Object keyValue = null;
             vcSupportedDsnList = new ArrayList();
@@ -77,7 +77,7 @@ namespace PreAgentUpgradeChecker.Utils
                             vcSupportedDsnList.Add(DSN64BIT + key);
                         }
                         Console.WriteLine("dsn: {0}", key);
-                        bTtatus = true;
+                        bStatus = true;
                     }
                 }
             }
@@ -85,7 +85,7 @@ namespace PreAgentUpgradeChecker.Utils
             {
                 Console.WriteLine("Error reading System DSN from registry");
             }
-            return bTtatus;
+            return bStatus;
         }
 
         // establish odbc connection to database
